@@ -1,0 +1,17 @@
+namespace SqlClient.Console.Core;
+
+/// <summary>
+/// Un jeu de résultats vu par SqlRedact : mêmes clés/valeurs que le JSON CLI (minuscules,
+/// redact-contract.md), plus le compteur de lignes réel (hors plafond d'inspection).
+/// </summary>
+public sealed record ResultSetView(
+    List<string> Columns,
+    List<Dictionary<string, object?>> Rows,
+    int RowCount,
+    bool Truncated);
+
+/// <summary>Appel SQL nu pour SqlRedact : texte, jeux de résultats masqués, drapeau.</summary>
+public sealed record RedactedSqlCall(
+    string Sql,
+    List<ResultSetView> ResultSets,
+    bool Redacted);
