@@ -47,7 +47,7 @@ public static class SessionCommand
             throw new CliException(ExitCodes.UsageError, "usage : session start [<id>]");
         }
 
-        var session = store.Create(args.Count == 1 ? args[0] : null, forcePersist: true);
+        var session = store.Create(args.Count == 1 ? args[0] : null, explicitStart: true);
 
         // Sur stdout, l'identifiant seul : `export SQLCLIENT_SESSION=$(sqlclient session start)`.
         Terminal.Out(session.Id);

@@ -23,7 +23,7 @@ public static class Redactor
         var specs = redactRule?.Redactions;
         if (redactRule is null)
         {
-            return new RedactedSqlCall(sql, cloned, RedactionApplied: false);
+            return new RedactedSqlCall(sql, cloned, Redacted: false);
         }
         if (specs is null || specs.Count == 0)
         {
@@ -32,7 +32,7 @@ public static class Redactor
             var stripped = cloned
                 .Select(view => new ResultSetView(null, null, view.RowCount, view.Truncated))
                 .ToList();
-            return new RedactedSqlCall(Mask, stripped, RedactionApplied: true);
+            return new RedactedSqlCall(Mask, stripped, Redacted: true);
         }
 
         foreach (var spec in specs)
@@ -60,7 +60,7 @@ public static class Redactor
             }
         }
 
-        return new RedactedSqlCall(sql, cloned, RedactionApplied: true);
+        return new RedactedSqlCall(sql, cloned, Redacted: true);
     }
 
     /// <summary>

@@ -7,6 +7,16 @@ public sealed record PolicyEvaluation(
     PolicyRule? RedactRule,
     IReadOnlyList<StatementEvaluation> Statements);
 
+/// <summary>Évaluation d'un énoncé : pire décision de ses objets et règle déterminante.</summary>
+public sealed record StatementEvaluation(
+    SqlStatement Statement,
+    PolicyDecisionEnum Decision,
+    PolicyRule? MatchedRule,
+    IReadOnlyList<ObjectEvaluation> Objects);
+
+/// <summary>Évaluation d'un objet d'un énoncé.</summary>
+public sealed record ObjectEvaluation(string Object, PolicyDecisionEnum Decision, PolicyRule? MatchedRule);
+
 /// <summary>
 /// Moteur des politiques : évalue une requête (déjà analysée en énoncés) ou un triplet
 /// base/type/objet contre Allow et Deny. Voir doc/security-overview.md §5.

@@ -28,7 +28,7 @@ public static class ExecCommand
                     string t = NextValue(args, ref i, "--timeout");
                     if (!int.TryParse(t, out int to) || to < 0)
                     {
-                        throw new CliException(ExitCodeEnum.CliUsageError, $"valeur de --timeout invalide : {t} (secondes ≥ 0 ; 0 = illimité).");
+                        throw new CliException(ExitCodes.UsageError, $"valeur de --timeout invalide : {t} (secondes ≥ 0 ; 0 = illimité).");
                     }
 
                     timeoutOption = to;
@@ -37,7 +37,7 @@ public static class ExecCommand
                     string m = NextValue(args, ref i, "--max-rows");
                     if (!int.TryParse(m, out int mr) || mr < 0)
                     {
-                        throw new CliException(ExitCodeEnum.CliUsageError, $"valeur de --max-rows invalide : {m} (lignes ≥ 0 ; 0 = illimité).");
+                        throw new CliException(ExitCodes.UsageError, $"valeur de --max-rows invalide : {m} (lignes ≥ 0 ; 0 = illimité).");
                     }
 
                     maxRowsOption = mr;
@@ -45,13 +45,13 @@ public static class ExecCommand
                 case "--json": json = true; break;
                 case "--once": once = true; break;
                 case "--transaction": transaction = true; break;
-                default: throw new CliException(ExitCodeEnum.CliUsageError, $"option inconnue pour exec : {args[i]}");
+                default: throw new CliException(ExitCodes.UsageError, $"option inconnue pour exec : {args[i]}");
             }
         }
 
         if (databaseName == null)
         {
-            throw new CliException(ExitCodeEnum.CliUsageError, "option --database requise.");
+            throw new CliException(ExitCodes.UsageError, "option --database requise.");
         }
 
         sql = ResolveSql(sql, sqlFile, sqlFromStdin);
@@ -73,13 +73,13 @@ public static class ExecCommand
         if (evaluation.Decision == PolicyDecisionEnum.Deny)
         {
             Terminal.Diagnostic($"exécution refusée par la politique (deny : {evaluation.MatchedRule!.Display()}).");
-            return EmitRefusal(json, session, sessionStore, databaseName, database.Provider, sql, evaluation, once, ExitCodeEnum.PolicyDenied);
+            return EmitRefusal(json, session, sessionStore, databaseName, database.Provider, sql, evaluation, once, ExitCodes.Denied);
         }
 
         if (evaluation.Decision == PolicyDecisionEnum.Unknown && !once)
         {
             ReportUnknown(databaseName, evaluation);
-            return EmitRefusal(json, session, sessionStore, databaseName, database.Provider, sql, evaluation, once, ExitCodeEnum.AuthorizationNeeded);
+            return EmitRefusal(json, session, sessionStore, databaseName, database.Provider, sql, evaluation, once, ExitCodes.ApprovalRequired);
         }
 
         if (evaluation.Decision == PolicyDecisionEnum.Unknown)
@@ -108,7 +108,7 @@ public static class ExecCommand
             }
 
             EmitResultJson(json, databaseName, database.Provider, view, evaluation, execution, transaction, rolledBack);
-            return ExitCodeEnum.CommandTimeout;
+            return ExitCodes.Timeout;
         }
 
         if (view.Redacted)
@@ -138,7 +138,7 @@ public static class ExecCommand
             PrintText(view);
         }
 
-        return execution.Error == null ? ExitCodeEnum.Success : ExitCodeEnum.DatabaseOrSqlError;
+        return execution.Error == null ? ExitCodes.Success : ExitCodes.SqlError;
     }
 
     /// <summary>Énoncé refusé : pas de connexion ouverte (secret et réseau intacts), seul l'énoncé est tracé.</summary>
@@ -292,14 +292,14 @@ public static class ExecCommand
         int given = (sql != null ? 1 : 0) + (sqlFile != null ? 1 : 0) + (sqlFromStdin ? 1 : 0);
         if (given != 1)
         {
-            throw new CliException(ExitCodeEnum.CliUsageError, "choisir une seule source de script : --sql, --sql-file ou --sql-stdin.");
+            throw new CliException(ExitCodes.UsageError, "choisir une seule source de script : --sql, --sql-file ou --sql-stdin.");
         }
 
         if (sqlFile != null)
         {
             if (!File.Exists(sqlFile))
             {
-                throw new CliException(ExitCodeEnum.ProtocolError, $"fichier de script introuvable : {sqlFile}");
+                throw new CliException(ExitCodes.UsageError, $"fichier de script introuvable : {sqlFile}");
             }
 
             return File.ReadAllText(sqlFile);
@@ -309,7 +309,7 @@ public static class ExecCommand
         {
             if (!System.Console.IsInputRedirected)
             {
-                throw new CliException(ExitCodeEnum.CliUsageError, "script attendu sur l'entrée standard (--sql-stdin).");
+                throw new CliException(ExitCodes.UsageError, "script attendu sur l'entrée standard (--sql-stdin).");
             }
 
             return System.Console.In.ReadToEnd().TrimStart('\uFEFF');
@@ -322,7 +322,7 @@ public static class ExecCommand
     {
         if (index + 1 >= args.Count)
         {
-            throw new CliException(ExitCodeEnum.CliUsageError, $"valeur manquante pour {option}.");
+            throw new CliException(ExitCodes.UsageError, $"valeur manquante pour {option}.");
         }
 
         return args[++index];

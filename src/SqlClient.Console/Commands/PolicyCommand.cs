@@ -12,7 +12,7 @@ public static class PolicyCommand
     {
         if (args.Count == 0)
         {
-            throw new CliException(ExitCodeEnum.CliUsageError, "sous-commande policy manquante (check, allow, deny, redact, remove, list).");
+            throw new CliException(ExitCodes.UsageError, "sous-commande policy manquante (check, allow, deny, redact, remove, list).");
         }
 
         PolicyStore policy = PolicyStore.Load(configDirectory);
@@ -26,25 +26,25 @@ public static class PolicyCommand
 
             case "allow":
                 policy.Add(ParseRule(rest, "policy allow <base> <types> <motif-objet>"), PolicyListEnum.Allow);
-                return ExitCodeEnum.Success;
+                return ExitCodes.Success;
 
             case "deny":
                 policy.Add(ParseRule(rest, "policy deny <base> <types> <motif-objet>"), PolicyListEnum.Deny);
-                return ExitCodeEnum.Success;
+                return ExitCodes.Success;
 
             case "redact":
                 policy.Add(ParseRedactRule(rest), PolicyListEnum.Redact);
-                return ExitCodeEnum.Success;
+                return ExitCodes.Success;
 
             case "remove":
                 policy.Remove(ParseRule(rest, "policy remove <base> <types> <motif-objet>"));
-                return ExitCodeEnum.Success;
+                return ExitCodes.Success;
 
             case "list":
                 return List(policy, rest.Contains("--json"));
 
             default:
-                throw new CliException(ExitCodeEnum.CliUsageError, $"sous-commande policy inconnue : {command}");
+                throw new CliException(ExitCodes.UsageError, $"sous-commande policy inconnue : {command}");
         }
     }
 
@@ -52,7 +52,7 @@ public static class PolicyCommand
     {
         if (args.Count != 3)
         {
-            throw new CliException(ExitCodeEnum.CliUsageError, $"usage : {usage}");
+            throw new CliException(ExitCodes.UsageError, $"usage : {usage}");
         }
 
         return new PolicyRule
@@ -78,7 +78,7 @@ public static class PolicyCommand
             {
                 if (i + 1 >= args.Count)
                 {
-                    throw new CliException(ExitCodeEnum.CliUsageError, "valeur manquante pour --mask.");
+                    throw new CliException(ExitCodes.UsageError, "valeur manquante pour --mask.");
                 }
 
                 masks.Add(RedactionSpec.Parse(args[++i]));
@@ -104,7 +104,7 @@ public static class PolicyCommand
             {
                 if (i + 1 >= args.Count)
                 {
-                    throw new CliException(ExitCodeEnum.CliUsageError, "valeur manquante pour --sql.");
+                    throw new CliException(ExitCodes.UsageError, "valeur manquante pour --sql.");
                 }
 
                 sql = args[++i];
@@ -119,7 +119,7 @@ public static class PolicyCommand
         {
             if (positional.Count != 1)
             {
-                throw new CliException(ExitCodeEnum.CliUsageError, "usage : policy check <base> --sql <texte>");
+                throw new CliException(ExitCodes.UsageError, "usage : policy check <base> --sql <texte>");
             }
 
             return CheckScript(policy, configDirectory, positional[0], sql);
@@ -127,7 +127,7 @@ public static class PolicyCommand
 
         if (positional.Count != 3)
         {
-            throw new CliException(ExitCodeEnum.CliUsageError, "usage : policy check <base> <type> <objet>  |  policy check <base> --sql <texte>");
+            throw new CliException(ExitCodes.UsageError, "usage : policy check <base> <type> <objet>  |  policy check <base> --sql <texte>");
         }
 
         string databaseName = positional[0];
@@ -177,9 +177,9 @@ public static class PolicyCommand
     private static int ToExitCode(PolicyDecisionEnum decision)
         => decision switch
         {
-            PolicyDecisionEnum.Allow => ExitCodeEnum.Success,
-            PolicyDecisionEnum.Deny => ExitCodeEnum.PolicyDenied,
-            _ => ExitCodeEnum.AuthorizationNeeded
+            PolicyDecisionEnum.Allow => ExitCodes.Success,
+            PolicyDecisionEnum.Deny => ExitCodes.Denied,
+            _ => ExitCodes.ApprovalRequired
         };
 
     private static int List(PolicyStore policy, bool json)
@@ -188,13 +188,13 @@ public static class PolicyCommand
         {
             var payload = new { Allow = Sorted(policy.Allow), Deny = Sorted(policy.Deny), Redact = Sorted(policy.Redact) };
             Terminal.Out(JsonSerializer.Serialize(payload, JsonDefaults.Output));
-            return ExitCodeEnum.Success;
+            return ExitCodes.Success;
         }
 
         PrintSection("allow", policy.Allow);
         PrintSection("deny", policy.Deny);
         PrintSection("redact", policy.Redact);
-        return ExitCodeEnum.Success;
+        return ExitCodes.Success;
     }
 
     private static List<PolicyRule> Sorted(IEnumerable<PolicyRule> rules)

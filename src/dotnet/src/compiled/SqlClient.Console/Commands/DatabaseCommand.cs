@@ -18,7 +18,7 @@ public static class DatabaseCommand
     {
         if (args.Count == 0)
         {
-            throw new CliException(CliExitCode.Usage, "sous-commande database manquante (add, remove, list, test).");
+            throw new CliException(ExitCodes.UsageError, "sous-commande database manquante (add, remove, list, test).");
         }
 
         var configStore = AppConfigStore.Load(configDirectory);
@@ -35,7 +35,7 @@ public static class DatabaseCommand
             "remove" => Remove(configStore, credentialStore, rest),
             "list" => List(configStore, rest.Contains("--json")),
             "test" => Test(configStore, credentialStore, configDirectory, sessionId, rest),
-            _ => throw new CliException(CliExitCode.Usage, $"sous-commande database inconnue : {subcommand}"),
+            _ => throw new CliException(ExitCodes.UsageError, $"sous-commande database inconnue : {subcommand}"),
         };
     }
 
@@ -61,7 +61,7 @@ public static class DatabaseCommand
                     var raw = NextValue(args, ref i, "--port");
                     if (!int.TryParse(raw, out var candidate) || candidate is < 1 or > 65535)
                     {
-                        throw new CliException(CliExitCode.Usage, "valeur de --port invalide : " + raw + " (1 à 65535).");
+                        throw new CliException(ExitCodes.UsageError, "valeur de --port invalide : " + raw + " (1 à 65535).");
                     }
                     port = candidate;
                     break;
@@ -88,7 +88,7 @@ public static class DatabaseCommand
                     }
                     else
                     {
-                        throw new CliException(CliExitCode.Usage, "argument inconnu pour database add : " + args[i]);
+                        throw new CliException(ExitCodes.UsageError, "argument inconnu pour database add : " + args[i]);
                     }
                     break;
             }
@@ -99,11 +99,11 @@ public static class DatabaseCommand
                              "                     [--no-encrypt] [--trust-server-certificate]";
         if (name == null || provider == null || host == null || database == null || userName == null || !hasPasswordStdin)
         {
-            throw new CliException(CliExitCode.Usage, usage);
+            throw new CliException(ExitCodes.UsageError, usage);
         }
         if (noEncrypt && trustServerCertificate)
         {
-            throw new CliException(CliExitCode.Usage, "--no-encrypt et --trust-server-certificate sont mutuellement exclusifs.");
+            throw new CliException(ExitCodes.UsageError, "--no-encrypt et --trust-server-certificate sont mutuellement exclusifs.");
         }
         var providerEnum = ParseProvider(provider);
         var password = ReadSecretFromStdin("mot de passe");
@@ -135,14 +135,14 @@ public static class DatabaseCommand
         "sqlserver" => DatabaseProviderEnum.SqlServer,
         "mysql" => DatabaseProviderEnum.MySql,
         "postgresql" => DatabaseProviderEnum.PostgreSql,
-        _ => throw new CliException(CliExitCode.Usage, "valeur de --provider invalide : " + provider + " (sqlserver, mysql, postgresql)."),
+        _ => throw new CliException(ExitCodes.UsageError, "valeur de --provider invalide : " + provider + " (sqlserver, mysql, postgresql)."),
     };
 
     private static int Remove(AppConfigStore configStore, CredentialStore credentialStore, IReadOnlyList<string> args)
     {
         if (args.Count != 1)
         {
-            throw new CliException(CliExitCode.Usage, "usage : database remove <nom>");
+            throw new CliException(ExitCodes.UsageError, "usage : database remove <nom>");
         }
         var removed = configStore.Config.Databases.Remove(args[0]);
         credentialStore.Remove(args[0]);
@@ -183,7 +183,7 @@ public static class DatabaseCommand
     {
         if (args.Count != 1)
         {
-            throw new CliException(CliExitCode.Usage, "usage : database test <nom>");
+            throw new CliException(ExitCodes.UsageError, "usage : database test <nom>");
         }
         var name = args[0];
         var database = configStore.GetDatabase(name);
@@ -198,8 +198,8 @@ public static class DatabaseCommand
         {
             // Journal avant sortie.
             var redactedDeny = Redactor.Apply(decision.RedactRule, TestedScript, Array.Empty<SqlResultSet>());
-            SessionLogger.LogExec(session, name, decision.Decision, decision.MatchedRule?.Display(), historyOnly: false,
-                decision.Statements, redactedDeny.Sql, resultsJson: null, rows: null, rowsAffected: null,
+            SessionLogger.LogExec(session, name, decision.Decision, decision.MatchedRule?.Display(), once: false,
+                decision.Statements, redactedDeny.Sql, results: null, rowCount: null, rowsAffected: null,
                 error: null, redactedDeny.Redacted, durationMs: 0, timedOut: false);
             sessions.Touch(session);
             throw new CliException(254, "test refusé par la politique (deny : " + decision.MatchedRule!.Display() + ").");
@@ -219,7 +219,7 @@ public static class DatabaseCommand
         var resultsJson = redacted.ResultSets.Count == 0
             ? null
             : System.Text.Json.JsonSerializer.Serialize(redacted.ResultSets, JsonDefaults.LogLine);
-        SessionLogger.LogExec(session, name, decision.Decision, decision.MatchedRule?.Display(), historyOnly: false,
+        SessionLogger.LogExec(session, name, decision.Decision, decision.MatchedRule?.Display(), once: false,
             decision.Statements, redacted.Sql, resultsJson,
             redacted.ResultSets.Sum(static s => s.RowCount), script.RowsAffected, script.Error,
             redacted.Redacted, script.DurationMs, script.TimedOut);
@@ -229,7 +229,7 @@ public static class DatabaseCommand
         if (script.TimedOut)
         {
             Terminal.Out("réponse : (délai dépassé)");
-            return CliExitCode.TimedOut;
+            return ExitCodes.Timeout;
         }
         if (script.Error != null)
         {
@@ -253,18 +253,18 @@ public static class DatabaseCommand
             var raw = System.Console.In.ReadToEnd().TrimStart('\uFEFF').TrimEnd('\r', '\n');
             if (raw.Length == 0)
             {
-                throw new CliException(CliExitCode.Usage, label + " vide reçu sur stdin.");
+                throw new CliException(ExitCodes.UsageError, label + " vide reçu sur stdin.");
             }
             return raw;
         }
-        throw new CliException(CliExitCode.Usage, label + " attendu sur l'entrée standard (ex. `echo … | sql-client database add …`).");
+        throw new CliException(ExitCodes.UsageError, label + " attendu sur l'entrée standard (ex. `echo … | sql-client database add …`).");
     }
 
     private static string NextValue(IReadOnlyList<string> args, ref int index, string option)
     {
         if (index + 1 >= args.Count)
         {
-            throw new CliException(CliExitCode.Usage, "valeur manquante pour " + option + ".");
+            throw new CliException(ExitCodes.UsageError, "valeur manquante pour " + option + ".");
         }
         return args[++index];
     }

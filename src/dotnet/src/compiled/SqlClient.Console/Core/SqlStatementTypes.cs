@@ -27,7 +27,7 @@ public static partial class SqlStatementTypes
         var keyword = type.Trim().ToUpperInvariant();
         if (!KeywordRegex().IsMatch(keyword))
         {
-            throw new CliException(CliExitCode.Usage,
+            throw new CliException(ExitCodes.UsageError,
                 $"type d'énoncé sql invalide : {type} (mot-clé attendu, ex. {string.Join(", ", Known.Take(5))}, …).");
         }
         return Alias(keyword);
@@ -49,7 +49,7 @@ public static partial class SqlStatementTypes
         raw = raw.Trim();
         if (raw.Length == 0)
         {
-            throw new CliException(CliExitCode.Usage, "liste de types d'énoncé vide.");
+            throw new CliException(ExitCodes.UsageError, "liste de types d'énoncé vide.");
         }
         if (raw == "*")
         {
