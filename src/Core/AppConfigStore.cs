@@ -1,4 +1,3 @@
-using System.Text.Json;
 using System.Text.Json.Serialization;
 
 namespace SqlClient.Console.Core;
@@ -8,36 +7,18 @@ public sealed class AppConfigStore
 {
     public const string FileName = "config.json";
 
-    public string Directory { get; }
+    private readonly string directory;
+
     public AppConfig Config { get; }
 
     private AppConfigStore(string directory, AppConfig config)
     {
-        Directory = directory;
+        this.directory = directory;
         Config = config;
     }
 
-    public string FilePath => Path.Combine(Directory, FileName);
-
     public static AppConfigStore Load(string directory)
-    {
-        var path = ConfigDirectory.ResolveReadFile(directory, FileName);
-        if (!File.Exists(path))
-        {
-            return new AppConfigStore(directory, new AppConfig());
-        }
-
-        try
-        {
-            return new AppConfigStore(directory,
-                JsonSerializer.Deserialize<AppConfig>(File.ReadAllText(path), JsonDefaults.Files) ?? new AppConfig());
-        }
-        catch (JsonException exception)
-        {
-            throw new CliException(ExitCodes.ConfigurationError,
-                $"fichier de configuration invalide ({path}) : {exception.Message}");
-        }
-    }
+        => new(directory, JsonDefaults.ReadFile<AppConfig>(directory, FileName, "fichier de configuration") ?? new AppConfig());
 
     public DatabaseConfig GetDatabase(string name)
         => Config.Databases.TryGetValue(name, out var database)
@@ -45,11 +26,7 @@ public sealed class AppConfigStore
             : throw new CliException(ExitCodes.ConfigurationError,
                 $"base inconnue : {name} (voir `sql-client database list`).");
 
-    public void Save()
-    {
-        System.IO.Directory.CreateDirectory(Directory);
-        File.WriteAllText(FilePath, JsonSerializer.Serialize(Config, JsonDefaults.Files) + Environment.NewLine);
-    }
+    public void Save() => JsonDefaults.WriteFile(directory, FileName, Config);
 }
 
 public sealed class AppConfig

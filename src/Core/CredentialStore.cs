@@ -1,5 +1,3 @@
-using System.Text.Json;
-
 namespace SqlClient.Console.Core;
 
 /// <summary>Identifiants d'une base : jamais dans la configuration ni sur une sortie.</summary>
@@ -24,25 +22,9 @@ public sealed class CredentialStore
     }
 
     public static CredentialStore Load(string directory)
-    {
-        var path = ConfigDirectory.ResolveReadFile(directory, FileName);
-        if (!File.Exists(path))
-        {
-            return new CredentialStore(directory, new Dictionary<string, DatabaseCredential>());
-        }
-
-        try
-        {
-            return new CredentialStore(directory,
-                JsonSerializer.Deserialize<Dictionary<string, DatabaseCredential>>(File.ReadAllText(path), JsonDefaults.Files)
-                ?? new Dictionary<string, DatabaseCredential>());
-        }
-        catch (JsonException exception)
-        {
-            throw new CliException(ExitCodes.ConfigurationError,
-                $"fichier d'identifiants invalide ({path}) : {exception.Message}");
-        }
-    }
+        => new(directory,
+            JsonDefaults.ReadFile<Dictionary<string, DatabaseCredential>>(directory, FileName, "fichier d'identifiants")
+            ?? new Dictionary<string, DatabaseCredential>());
 
     public DatabaseCredential Require(string name)
         => credentials.TryGetValue(name, out var credential)
@@ -64,10 +46,5 @@ public sealed class CredentialStore
         }
     }
 
-    private void Save()
-    {
-        Directory.CreateDirectory(directory);
-        File.WriteAllText(Path.Combine(directory, FileName),
-            JsonSerializer.Serialize(credentials, JsonDefaults.Files) + Environment.NewLine);
-    }
+    private void Save() => JsonDefaults.WriteFile(directory, FileName, credentials);
 }
