@@ -77,6 +77,7 @@ public sealed class CommandTests : IDisposable
         cli.Run("policy", "allow", "db", "SELECT", "t");
         Assert.Equal(252, cli.Run("policy", "deny", "db", "select", "t").Code);
         Assert.Equal(252, cli.Run("policy", "allow", "db", "SEL-ECT", "t").Code);
+        Assert.Equal(252, cli.Run("policy", "allow", "db", ", ,", "t").Code);
         Assert.Equal(252, cli.Run("policy", "redact", "db", "SELECT", "t", "--mask", "email").Code);
         Assert.Equal(252, cli.Run("policy", "redact", "db", "SELECT", "t", "--mask", "rows:(").Code);
 

@@ -47,7 +47,7 @@ public static partial class SqlStatementTypes
     public static List<string> ParseList(string raw)
     {
         raw = raw.Trim();
-        if (raw.Length == 0)
+        if (raw.Replace(",", "").Trim().Length == 0)
         {
             throw new CliException(ExitCodes.UsageError, "liste de types d'énoncé vide.");
         }
