@@ -127,7 +127,7 @@ public static class DatabaseCommand
         credentialStore.Set(name, new DatabaseCredential { UserName = userName, Password = password });
 
         Terminal.Diagnostic($"base enregistrée : {name} → {SqlRunner.Describe(databaseConfig)} (utilisateur : {userName})");
-        return 0;
+        return ExitCodes.Success;
     }
 
     private static DatabaseProviderEnum ParseProvider(string provider) => provider switch
@@ -149,11 +149,11 @@ public static class DatabaseCommand
         if (!removed)
         {
             Terminal.Diagnostic("base inconnue : " + args[0] + " — rien à supprimer.");
-            return 0;
+            return ExitCodes.Success;
         }
         configStore.Save();
         Terminal.Diagnostic("base supprimée : " + args[0]);
-        return 0;
+        return ExitCodes.Success;
     }
 
     private static int List(AppConfigStore configStore, bool json)
@@ -162,18 +162,18 @@ public static class DatabaseCommand
         {
             // Pas d'identifiants dans la configuration — les mots de passe ne figurent jamais sur une sortie.
             Terminal.Out(System.Text.Json.JsonSerializer.Serialize(configStore.Config.Databases, JsonDefaults.Output));
-            return 0;
+            return ExitCodes.Success;
         }
         if (configStore.Config.Databases.Count == 0)
         {
             Terminal.Out("(aucune base déclarée)");
-            return 0;
+            return ExitCodes.Success;
         }
         foreach (var (name, database) in configStore.Config.Databases.OrderBy(static entry => entry.Key, StringComparer.Ordinal))
         {
             Terminal.Out(name + "  " + SqlRunner.Describe(database));
         }
-        return 0;
+        return ExitCodes.Success;
     }
 
     /// <remarks>
@@ -202,7 +202,7 @@ public static class DatabaseCommand
                 decision.Statements, redactedDeny.Sql, results: null, rowCount: null, rowsAffected: null,
                 error: null, redactedDeny.Redacted, durationMs: 0, timedOut: false);
             sessions.Touch(session);
-            throw new CliException(254, "test refusé par la politique (deny : " + decision.MatchedRule!.Display() + ").");
+            throw new CliException(ExitCodes.Denied, "test refusé par la politique (deny : " + decision.MatchedRule!.Display() + ").");
         }
 
         var credential = credentialStore.Require(name);
@@ -235,10 +235,10 @@ public static class DatabaseCommand
         {
             Terminal.Out($"réponse : erreur sql ({script.DurationMs} ms)");
             Terminal.Diagnostic("erreur sql : " + script.Error);
-            return 1;
+            return ExitCodes.SqlError;
         }
         Terminal.Out($"réponse : ok ({script.DurationMs} ms)");
-        return 0;
+        return ExitCodes.Success;
     }
 
     /// <summary>Texte du script exécuté par <c>database test</c>.</summary>

@@ -231,7 +231,7 @@ public static class ExecCommand
         {
             if (view.ResultSets.Count > 0)
             {
-                Terminal.Out("[REDACTED]");
+                Terminal.Out(Redactor.Mask);
             }
 
             return;
@@ -246,7 +246,7 @@ public static class ExecCommand
             }
 
             first = false;
-            Terminal.Out(set.Rows == null ? "[REDACTED]" : System.Text.Json.JsonSerializer.Serialize(set.Rows, JsonDefaults.Output));
+            Terminal.Out(set.Rows == null ? Redactor.Mask : System.Text.Json.JsonSerializer.Serialize(set.Rows, JsonDefaults.Output));
         }
     }
 

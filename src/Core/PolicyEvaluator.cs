@@ -28,7 +28,7 @@ public static class PolicyEvaluator
     {
         if (statements.Count == 0)
         {
-            throw new CliException(252,
+            throw new CliException(ExitCodes.UsageError,
                 "script sql vide (aucun énoncé).");
         }
 
@@ -47,7 +47,7 @@ public static class PolicyEvaluator
             var worst = objectEvaluations.Max(e => e.Decision);
             var matched = worst switch
             {
-                PolicyDecisionEnum.Allow => (PolicyRule?) objectEvaluations[0].MatchedRule,
+                PolicyDecisionEnum.Allow => objectEvaluations[0].MatchedRule,
                 PolicyDecisionEnum.Deny => objectEvaluations.First(e => e.Decision == PolicyDecisionEnum.Deny).MatchedRule,
                 _ => null,
             };
@@ -58,7 +58,7 @@ public static class PolicyEvaluator
         var decision = evaluations.Max(e => e.Decision);
         var rule = decision switch
         {
-            PolicyDecisionEnum.Allow => (PolicyRule?) evaluations[0].MatchedRule,
+            PolicyDecisionEnum.Allow => evaluations[0].MatchedRule,
             PolicyDecisionEnum.Deny => evaluations.First(e => e.Decision == PolicyDecisionEnum.Deny).MatchedRule,
             _ => null,
         };

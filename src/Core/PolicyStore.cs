@@ -45,7 +45,7 @@ public sealed class PolicyStore
         }
         catch (JsonException exception)
         {
-            throw new CliException(250,
+            throw new CliException(ExitCodes.ConfigurationError,
                 $"fichier de politique invalide ({path}) : {exception.Message}");
         }
     }
@@ -55,7 +55,7 @@ public sealed class PolicyStore
     {
         if (rule.Database.Length == 0 || rule.Object.Length == 0)
         {
-            throw new CliException(252,
+            throw new CliException(ExitCodes.UsageError,
                 "règle refusée : base et motif d'objet sont requis.");
         }
 
@@ -63,7 +63,7 @@ public sealed class PolicyStore
         if (list == PolicyListEnum.Allow && rule.Database == "*" && rule.Object == "*" &&
             rule.Types?.Count == 1 && rule.Types[0] == "*")
         {
-            throw new CliException(252,
+            throw new CliException(ExitCodes.UsageError,
                 "règle refusée : une autorisation universelle (* * *) viderait la politique de son sens.");
         }
 
@@ -75,7 +75,7 @@ public sealed class PolicyStore
             var opposedName = list == PolicyListEnum.Deny ? "allow" : "deny";
             if (opposed.Any(rule.SameAs))
             {
-                throw new CliException(252,
+                throw new CliException(ExitCodes.UsageError,
                     $"la règle figure déjà dans la liste {opposedName} — retirer d'abord avec `sql-client policy remove {rule.Database} "
                     + $"\"{string.Join(',', rule.Types)}\" \"{rule.Object}\"`.");
             }

@@ -25,7 +25,7 @@ public sealed class RedactionSpec
         if (field is not (SqlField or RowsField)
             && !(field.StartsWith(ColumnFieldPrefix, StringComparison.Ordinal) && field.Length > ColumnFieldPrefix.Length))
         {
-            throw new CliException(252,
+            throw new CliException(ExitCodes.UsageError,
                 $"champ de masque invalide : {field} (attendu : {SqlField}, {RowsField} ou {ColumnFieldPrefix}<nom>).");
         }
 
@@ -33,7 +33,7 @@ public sealed class RedactionSpec
         {
             if (regex.Length == 0)
             {
-                throw new CliException(252,
+                throw new CliException(ExitCodes.UsageError,
                     $"regex vide pour le masque {field}.");
             }
 
@@ -43,7 +43,7 @@ public sealed class RedactionSpec
             }
             catch (ArgumentException exception)
             {
-                throw new CliException(252,
+                throw new CliException(ExitCodes.UsageError,
                     $"regex de masque invalide ({regex}) : {exception.Message}");
             }
         }

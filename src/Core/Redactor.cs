@@ -37,14 +37,14 @@ public static class Redactor
 
         foreach (var spec in specs)
         {
-            if (spec.Field == "sql")
+            if (spec.Field == RedactionSpec.SqlField)
             {
                 sql = MaskValue(sql, spec.Regex);
                 continue;
             }
 
             // Any other field is "rows" (every column) or "column-<name>".
-            string? column = spec.Field == "rows" ? null : spec.Field["column-".Length..];
+            string? column = spec.Field == RedactionSpec.RowsField ? null : spec.Field[RedactionSpec.ColumnFieldPrefix.Length..];
             foreach (var view in cloned.Where(v => v.Rows is not null))
             {
                 foreach (var row in view.Rows!)

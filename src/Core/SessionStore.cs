@@ -49,7 +49,7 @@ public sealed partial class SessionStore
         }
         catch (JsonException exception)
         {
-            throw new CliException(250,
+            throw new CliException(ExitCodes.ConfigurationError,
                 $"index de sessions invalide ({IndexFilePath}) : {exception.Message}");
         }
     }
@@ -91,7 +91,7 @@ public sealed partial class SessionStore
         if (existing is null)
             return Create(id, explicitStart: false);
         if (existing.EndedAt is not null)
-            throw new CliException(252,
+            throw new CliException(ExitCodes.UsageError,
                 $"la session {id} est terminée et ne peut pas être réutilisée — choisir un autre identifiant.");
         Touch(existing);
         return existing;
@@ -103,10 +103,10 @@ public sealed partial class SessionStore
         if (id is not null)
         {
             if (!ValidIdRegex().IsMatch(id))
-                throw new CliException(252,
+                throw new CliException(ExitCodes.UsageError,
                     $"identifiant de session invalide : {id} (1 à 64 caractères parmi [a-zA-Z0-9_-]).");
             if (explicitStart && Find(id) is not null)
-                throw new CliException(252, $"la session {id} existe déjà.");
+                throw new CliException(ExitCodes.UsageError, $"la session {id} existe déjà.");
         }
         else
         {

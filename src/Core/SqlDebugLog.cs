@@ -40,7 +40,7 @@ public static class SqlDebugLog
                 {
                     var countLabel = set.RowCount > 1 ? " lignes)" : " ligne)";
                     sb.Append("<<< SET ").Append(i + 1).Append(": ")
-                      .Append("[REDACTED]").Append(" (").Append(set.RowCount).Append(countLabel).Append('\n');
+                      .Append(Redactor.Mask).Append(" (").Append(set.RowCount).Append(countLabel).Append('\n');
                 }
                 else
                 {

@@ -29,7 +29,7 @@ public static class SqlRunner
         int connectTimeoutSeconds)
     {
         if (string.IsNullOrEmpty(credential.UserName) || credential.Password is null)
-            throw new CliException(250, "identifiants incomplets (utilisateur/mot de passe).");
+            throw new CliException(ExitCodes.ConfigurationError, "identifiants incomplets (utilisateur/mot de passe).");
         switch (database.Provider)
         {
             case DatabaseProviderEnum.SqlServer:
@@ -92,7 +92,7 @@ public static class SqlRunner
             or System.Net.Sockets.SocketException or IOException or
                System.Security.Authentication.AuthenticationException)
         {
-            throw new CliException(255,
+            throw new CliException(ExitCodes.ConnectionError,
                 $"erreur de connexion ({host}) : {exception.Message}");
         }
     }
