@@ -5,7 +5,7 @@ using System.Text.Json.Serialization;
 using SqlClient.Console.Core;
 
 /// <summary>
-/// Commande <c>sqlclient session start | end | current | list</c> — session d'exploration.
+/// Commande <c>sql-client session start | end | current | list</c> — session d'exploration.
 /// Chaque exécution étant un processus distinct, la continuité passe par un identifiant
 /// porté en <c>SQLCLIENT_SESSION</c>. Écarte le cousinage SQL (<c>USE</c>), sans équivalent
 /// du côté des contextes nommés.
@@ -49,7 +49,7 @@ public static class SessionCommand
 
         var session = store.Create(args.Count == 1 ? args[0] : null, explicitStart: true);
 
-        // Sur stdout, l'identifiant seul : `export SQLCLIENT_SESSION=$(sqlclient session start)`.
+        // Sur stdout, l'identifiant seul : `export SQLCLIENT_SESSION=$(sql-client session start)`.
         Terminal.Out(session.Id);
         Terminal.Diagnostic($"session démarrée : {session.Id}");
         return ExitCodes.Success;

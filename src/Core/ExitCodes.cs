@@ -1,7 +1,7 @@
 namespace SqlClient.Console.Core;
 
 /// <summary>
-/// Codes de sortie du CLI (spec cli-sql-client §12.1), partagés avec toute commande future.
+/// Codes de sortie du CLI, partagés avec toute commande future.
 /// </summary>
 public static class ExitCodes
 {

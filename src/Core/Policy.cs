@@ -20,7 +20,7 @@ public enum PolicyDecisionEnum
 
     /// <summary>
     /// Objet ou opération non reconnu — sous la politique « deny par défaut »
-    /// (deny-by-default, spec §3.7), la valeur est convertie en <see cref="Deny"/> en aval.
+    /// (deny-by-default), la valeur est convertie en <see cref="Deny"/> en aval.
     /// </summary>
     Unknown,
 

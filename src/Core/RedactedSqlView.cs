@@ -1,7 +1,7 @@
 namespace SqlClient.Console.Core;
 
 /// <summary>
-/// Un jeu de résultats vu par SqlRedact : mêmes clés/valeurs que le JSON CLI (minuscules,
+/// Un jeu de résultats vu par <see cref="Redactor"/> : mêmes clés/valeurs que le JSON CLI (minuscules,
 /// redact-contract.md), plus le compteur de lignes réel (hors plafond d'inspection).
 /// </summary>
 public sealed record ResultSetView(
@@ -10,7 +10,7 @@ public sealed record ResultSetView(
     int RowCount,
     bool Truncated);
 
-/// <summary>Appel SQL nu pour SqlRedact : texte, jeux de résultats masqués, drapeau.</summary>
+/// <summary>Appel SQL nu pour <see cref="Redactor"/> : texte, jeux de résultats masqués, drapeau.</summary>
 public sealed record RedactedSqlCall(
     string Sql,
     List<ResultSetView> ResultSets,

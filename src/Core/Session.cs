@@ -1,14 +1,14 @@
 namespace SqlClient.Console.Core;
 
 /// <summary>
-/// Inscription locale des sessions d'exploration — bornages C28.1 à C28.3.
+/// Inscription locale des sessions d'exploration.
 /// </summary>
 public enum SessionStateEnum
 {
     /// <summary>Activité récente — le contexte nommé et les défauts s'appliquent.</summary>
     Active,
 
-    /// <summary>Inactivité au-delà du seuil (C28.3) — un avertissement nomme le passage à ad-hoc.</summary>
+    /// <summary>Inactivité au-delà du seuil — un avertissement nomme le passage à ad-hoc.</summary>
     Expired,
 
     /// <summary>Terminée explicitement via <c>session end</c>.</summary>
@@ -24,6 +24,6 @@ public enum SessionEventTypeEnum
     /// <summary>Fin explicite de la session.</summary>
     SessionEnded,
 
-    /// <summary>Exécution d'un <c>exec</c> — l'entrée ne porte <c>exec</c> que s'il est inoffensif (C28.4).</summary>
+    /// <summary>Exécution d'un <c>exec</c> — l'entrée ne porte <c>exec</c> que s'il est inoffensif.</summary>
     Exec,
 }
